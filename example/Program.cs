@@ -93,11 +93,11 @@ namespace StartSpawnOnDeath.Example
 				return true;
 			}
 			bool takesName = ((command == "die" || command == "leave") && words.Length == 2) || (command == "respawn" && words.Length == 4);
-			ZNetPeer peer;
 			if (!takesName)
 			{
 				return false;
 			}
+			ZNetPeer peer;
 			if (!_players.TryGetValue(words[1], out peer))
 			{
 				Console.WriteLine(words[1] + " is not connected");
