@@ -414,7 +414,7 @@ namespace StartSpawnOnDeath
 			}
 			try
 			{
-				ZoneSystem.LocationInstance location = default(ZoneSystem.LocationInstance);
+				ZoneSystem.LocationInstance location;
 				// Searches from the world origin for the nearest StartTemple location; the result
 				// is cached for the rest of the session.
 				if (!zoneSystem.FindClosestLocation("StartTemple", Vector3.zero, out location))
